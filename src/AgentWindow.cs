@@ -101,8 +101,8 @@ namespace WasmsAgent {
       languageButton.Text = arabic ? "ع" : "EN";
       string[] keys = { "inbox", "refresh", "portal", "help", "settings" };
       string[] english = { "Inbox", "Refresh", "Portal", "Help", "Settings" };
-      string[] portuguese = { "الوارد", "تحديث", "البوابة", "مساعدة", "إعدادات" };
-      for (int i = 0; i < keys.Length; i++) { ToolStripItem item = commands[keys[i]]; item.Text = arabic ? portuguese[i] : english[i]; item.AccessibleName = item.Text; item.ToolTipText = item.Text; }
+      string[] arabicLabels = { "الوارد", "تحديث", "البوابة", "مساعدة", "إعدادات" };
+      for (int i = 0; i < keys.Length; i++) { ToolStripItem item = commands[keys[i]]; item.Text = arabic ? arabicLabels[i] : english[i]; item.AccessibleName = item.Text; item.ToolTipText = item.Text; }
       notificationButton.ToolTipText = arabic ? "إشعارات بعدد المحادثات غير المقروءة فقط" : "Notifications: generic unread alerts only";
     }
     private async Task Initialize() {
