@@ -124,7 +124,7 @@ namespace WasmsAgent {
         };
         core.WebMessageReceived += (s, e) => Receive(e.Source, e.WebMessageAsJson);
         core.DownloadStarting += (s, e) => { var deferral = e.GetDeferral(); try { if (smoke || !Policy.Trusted(e.DownloadOperation.Uri)) e.Cancel = true; else using (var save = new SaveFileDialog()) { save.FileName = Policy.FileName(e.ResultFilePath); save.Title = "Save WhatsApp attachment"; save.OverwritePrompt = true; save.RestoreDirectory = true; if (save.ShowDialog(this) == DialogResult.OK) { e.ResultFilePath = save.FileName; e.Handled = true; } else e.Cancel = true; } } finally { deferral.Complete(); } };
-        core.NavigationCompleted += async (s, e) => {
+        core.NavigationCompleted += (s, e) => {
           if (!e.IsSuccess) { stateLabel.Text = "Connection unavailable · Refresh to retry"; if (smoke) FinishSmoke(false, "navigation_" + e.WebErrorStatus); return; }
           string source = core.Source;
           if (smoke) { FinishSmoke(Policy.Trusted(source) && new Uri(source).AbsolutePath == "/dashboard/auth", "runtime_and_native_signin"); return; }
@@ -134,7 +134,6 @@ namespace WasmsAgent {
             if (path.StartsWith("/dashboard/auth", StringComparison.Ordinal)) { afterSignIn = true; unread = -1; activity = 0; deskState = null; stateLabel.Text = "Sign in with your own portal account"; Text = "WASMS Agent · Sign in"; }
             if (path == "/inbox/desktop") { ApplyLanguage(new Uri(source).Query.Contains("lang=ar")); afterSignIn = false; signedOut = false; portalRequested = false; stateLabel.Text = "Connected · choose your phone"; }
           }
-          await Task.FromResult(0);
         };
         core.ProcessFailed += (s, e) => { stateLabel.Text = "Workspace stopped · Refresh to retry"; };
         ready = true; pulse.Start();
