@@ -144,7 +144,7 @@ namespace WasmsAgent {
     private void Receive(string source, string message) {
       DeskState state;
       if (!ready || !Policy.Message(source, web.CoreWebView2.Source, message, out state)) return;
-      var wasLoaded = unread >= 0; var newUnread = wasLoaded ? state.Unread > unread && state.Activity > activity : false;
+      var newUnread = unread >= 0 && state.Unread > unread && state.Activity > activity;
       unread = state.Unread; activity = state.Activity; deskState = state; lastState = DateTime.UtcNow;
       Text = (unread > 0 ? "(" + unread + ") " : "") + "WASMS Agent"; tray.Text = "WASMS Agent · " + unread + " unread";
       stateLabel.Text = state.Connected ? state.Role == "" ? "Choose your phone" : (arabic ? RoleArabic(state.Role) : Upper(state.Role)) + " · " + state.Assigned + (arabic ? " مسندة · " : " assigned · ") + (arabic ? (state.Availability == "available" ? "متاح" : "غير متاح") : Upper(state.Availability)) : "Connection interrupted · Refresh to retry";
