@@ -27,8 +27,8 @@ namespace WasmsAgent {
     private DeskState deskState;
     private DateTime lastState = DateTime.MinValue;
     private System.Windows.Forms.Timer smokeTimeout;
-    internal AgentWindow(bool test, string testReport) {
-      smoke = test; report = testReport;
+    internal AgentWindow(bool smoke, string report) {
+      this.smoke = smoke; this.report = report;
       Text = "WASMS Agent"; MinimumSize = new Size(860, 620); Size = new Size(1320, 850);
       StartPosition = FormStartPosition.CenterScreen; BackColor = Color.FromArgb(242,247,244);
       Font = new Font("Segoe UI", 9F); AutoScaleMode = AutoScaleMode.Dpi;
